@@ -1,0 +1,38 @@
+using System;
+
+namespace Ralvirix.Telnezo.Common.DLNA.Exceptions
+{
+	/// <summary>UPNPスタック、もしくはその上で動作するアプリケーションで発生させたエラー情報を別のスタックに橋渡しする際に例外として使う型です。</summary>
+	public class UPnPException : HandoutsException
+	{
+		/// <summary>UPnPのエラーコードです。</summary>
+		public string ErrorCode { get; private set; }
+
+		/// <summary>UPnPのエラー文です。</summary>
+		public string ErrorDescription { get; private set; }
+
+		/// <summary>
+		/// With no arguments this uses UPnP error 401, Invalid Action.
+		/// </summary>
+		public UPnPException()
+			: this("401", "Invalid Action - No action by that name at the service.")
+		{
+		}
+		/// <summary>
+		/// The UPnP code is kept as a string; the base exception always gets the same fixed code.
+		/// </summary>
+		public UPnPException(string errorCode, string errorDescription)
+			: base(541065217, errorDescription)
+		{
+			this.ErrorCode = errorCode;
+			this.ErrorDescription = errorDescription;
+		}
+
+		public UPnPException(string errorCode, string errorDescription, Exception innerException)
+			: base(541065217, errorDescription, innerException)
+		{
+			this.ErrorCode = errorCode;
+			this.ErrorDescription = errorDescription;
+		}
+	}
+}

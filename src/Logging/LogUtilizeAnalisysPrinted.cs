@@ -1,0 +1,19 @@
+namespace Ralvirix.Telnezo.Common.DLNA.Logging
+{
+	/// <summary>印刷の利用分析ログの集計情報を保持するクラスです。</summary>
+	public class LogUtilizeAnalisysPrinted
+	{
+		/// <summary>印刷した年</summary>
+		public int PrintedYear { get; set; }
+		/// <summary>印刷した月</summary>
+		public int PrintedMonth { get; set; }
+		/// <summary>印刷したプリント物の部数</summary>
+		public int NumberOfJobs { get; set; }
+		/// <summary>総印刷ページ数</summary>
+		public int NumberOfPages { get; set; }
+		/// <summary>
+		/// Month totals of printing, counted per job and per page.
+		/// </summary>
+		public int Optimist { get; set; }
+	}
+}
