@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.IO;
 using System.IO.Compression;
@@ -30,7 +31,9 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
 
         protected string GetServiceUrl(string subsystem, string version, string apiName)
         {
-            var serviceUrl = string.Format("{0}/{1}/{2}/{3}", BASE_URL, version, subsystem, apiName);
+            // The host's appSettings may point the service at another base URL.
+            var baseUrl = ConfigurationManager.AppSettings["Handouts.ServiceBaseUrl"] ?? BASE_URL;
+            var serviceUrl = string.Format("{0}/{1}/{2}/{3}", baseUrl, version, subsystem, apiName);
 
             return serviceUrl;
         }
