@@ -23,6 +23,9 @@ namespace HandoutsWebServer
 
         private static int Main(string[] args)
         {
+            // Lines go out at once, also when a pipe reads them.
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+
             int port = 0;
             string user = null, password = null, realm = "Handouts Proxy";
 
