@@ -32,6 +32,10 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
             WorkFolder = Path.Combine(Path.GetTempPath(), "handouts-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(WorkFolder);
             StartStub("HandoutsWebServer", "--port", "8980");
+            // Mono closes its netlink socket when the last address-change handler goes and later
+            // closes the same descriptor again; one handler kept for the run lets the tests stop and
+            // start the media server in one process.
+            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += delegate { };
             Controller = new HandoutsController();
             Controller.Start();
         }

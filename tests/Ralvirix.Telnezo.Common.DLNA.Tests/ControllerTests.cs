@@ -1,0 +1,179 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Ralvirix.Telnezo.Common.DLNA.Configuration;
+using Ralvirix.Telnezo.Common.DLNA.ContentsManager;
+using Ralvirix.Telnezo.Common.DLNA.Context;
+using Ralvirix.Telnezo.Common.DLNA.Logging;
+using Xunit;
+
+namespace Ralvirix.Telnezo.Common.DLNA.Tests
+{
+    /// <summary>
+    /// HandoutsController as the host calls it: start and stop, adding documents, the watcher's
+    /// merge and the destination list.
+    /// </summary>
+    [Collection("Handouts")]
+    public class ControllerTests
+    {
+        private readonly HandoutsFixture _fixture;
+
+        public ControllerTests(HandoutsFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void Start_MadeTheDatabase_RestartKeepsTheUuid_StopSaysByeByeAndClosesThePort()
+        {
+            var database = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "Ralvirix", "TELNEZO Handouts", "Settings", "HandoutsContent.sdf");
+            Assert.True(File.Exists(database));
+            var uuid = RDLNAContext.CurrentContext.UniqueServerName;
+            var port = RDLNAContext.CurrentContext.PublishedPort;
+
+            string byebye = null;
+            using (var listener = new UdpClient())
+            {
+                listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                listener.Client.Bind(new IPEndPoint(IPAddress.Any, 1900));
+                listener.JoinMulticastGroup(IPAddress.Parse("239.255.255.250"));
+                listener.Client.ReceiveTimeout = 3000;
+                _fixture.Controller.Stop();
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                while (byebye == null || !byebye.Contains("ssdp:byebye"))
+                {
+                    byebye = Encoding.UTF8.GetString(listener.Receive(ref from));
+                }
+            }
+            Assert.Contains("USN: uuid:" + uuid + "::", byebye);
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port).Close());
+
+            _fixture.Controller.Start();
+            string contentType;
+            byte[] body;
+            Assert.Equal(HttpStatusCode.OK, _fixture.Get("/Description/Device", out contentType, out body));
+            Assert.Contains("<UDN>uuid:" + uuid + "</UDN>", Encoding.UTF8.GetString(body));
+        }
+
+        [Fact]
+        public void AddDocument_StoresFiles_BrowsesUnderEveryCategory_AndCountsThePrint()
+        {
+            var printDate = DateTime.Now.Date.AddHours(9);
+            var printedBefore = PrintedThisMonth(printDate);
+            var updateId = RDLNAContext.CurrentContext.SystemUpdateId;
+            System.Threading.Thread.Sleep(5);
+
+            var result = _fixture.AddDocument("Quarterly report", printDate, "Spreadsheet", 3);
+
+            Assert.Null(result.Message);
+            Assert.Empty(result.FailedDestinationInfo);
+            Assert.NotEqual(updateId, RDLNAContext.CurrentContext.SystemUpdateId);
+            var printed = PrintedThisMonth(printDate);
+            Assert.Equal(printedBefore.NumberOfJobs + 1, printed.NumberOfJobs);
+            Assert.Equal(printedBefore.NumberOfPages + 3, printed.NumberOfPages);
+
+            int total;
+            foreach (var containerId in new[] { "1", "2", "3:" + printDate.ToString("yyyy-MM-dd"), "4:Spreadsheet" })
+            {
+                var documents = HandoutsFixture.Titles(_fixture.Browse(containerId, "BrowseDirectChildren", out total));
+                Assert.Contains("Quarterly report", documents.Values);
+            }
+            Assert.Contains(printDate.ToString("yyyy/MM/dd"), HandoutsFixture.Titles(_fixture.Browse("3", "BrowseDirectChildren", out total)).Values);
+            Assert.Contains("Spreadsheet", HandoutsFixture.Titles(_fixture.Browse("4", "BrowseDirectChildren", out total)).Values);
+
+            var documentId = HandoutsFixture.Titles(_fixture.Browse("4:Spreadsheet", "BrowseDirectChildren", out total)).Single().Key;
+            using (var manager = new HandoutsContentsManager())
+            {
+                Assert.StartsWith("%PDF", File.ReadAllText(manager.GetDocumentFilePath(documentId)));
+                Assert.True(File.Exists(manager.GetThumbnailFilePath(documentId, "3")));
+            }
+        }
+
+        [Fact]
+        public void AddDocument_ApplicationLessDocument_BrowsesUnderTheUnknownApplication()
+        {
+            _fixture.AddDocument("No application", DateTime.Now, null, 1);
+            int total;
+            Assert.Contains("Application", HandoutsFixture.Titles(_fixture.Browse("4", "BrowseDirectChildren", out total)).Values);
+            Assert.Contains("No application", HandoutsFixture.Titles(_fixture.Browse("4:", "BrowseDirectChildren", out total)).Values);
+        }
+
+        [Theory]
+        [InlineData("missing.pdf", "2026/12/14", Constants.ERROR_CODE_ADD_DOC_PDF_NOT_FOUND)]
+        [InlineData("job.pdf", "14.12.2026", Constants.ERROR_CODE_ADD_DOC_INVALID_METADATA)]
+        public void AddDocument_MissingPdfOrUnreadableDate_FailsWithItsCode_AndStoresNothing(string pdfName, string printDate, int errorCode)
+        {
+            var pdf = Path.Combine(_fixture.WorkFolder, pdfName);
+            File.WriteAllText(Path.Combine(_fixture.WorkFolder, "job.pdf"), "%PDF-1.4");
+            var thumbnail = Path.Combine(_fixture.WorkFolder, "page.jpg");
+            File.WriteAllBytes(thumbnail, new byte[] { 0xFF, 0xD8 });
+            var documentsBefore = DocumentIds().Length;
+            var filesBefore = Directory.GetFiles(new HandoutsFileManager().GetDocumentFolderPath()).Length;
+
+            var result = _fixture.Controller.AddDocument(new HandoutsContents()
+            {
+                DocumentFilePath = pdf,
+                Thumbnails = new[] { thumbnail },
+                NumberOfPages = 1,
+                OtherData = new HandoutsJobData() { JobName = "Broken", PrintDate = printDate, PrintTime = "10:00:00" }
+            });
+
+            Assert.Equal(string.Format("Failed to add the document.: {0}", errorCode), result.Message);
+            Assert.Equal(documentsBefore, DocumentIds().Length);
+            Assert.Equal(filesBefore, Directory.GetFiles(new HandoutsFileManager().GetDocumentFolderPath()).Length);
+        }
+
+        [Fact]
+        public void DeletingTheStoredPdf_MakesTheWatcherDropTheDocument()
+        {
+            _fixture.AddDocument("Deleted soon", DateTime.Now, "Writer", 1);
+            int total;
+            var documentId = HandoutsFixture.Titles(_fixture.Browse("1", "BrowseDirectChildren", out total)).Single(t => t.Value == "Deleted soon").Key;
+            var updateId = RDLNAContext.CurrentContext.SystemUpdateId;
+
+            // Deleted a while after it was added, as a person would; Mono's polling watcher looks
+            // about once a second.
+            System.Threading.Thread.Sleep(1500);
+            using (var manager = new HandoutsContentsManager())
+            {
+                File.Delete(manager.GetDocumentFilePath(documentId));
+            }
+            for (int i = 0; i < 100 && DocumentIds().Contains(documentId); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+
+            Assert.DoesNotContain(documentId, DocumentIds());
+            Assert.NotEqual(updateId, RDLNAContext.CurrentContext.SystemUpdateId);
+            Assert.DoesNotContain("Deleted soon", HandoutsFixture.Titles(_fixture.Browse("1", "BrowseDirectChildren", out total)).Values);
+        }
+
+        [Fact]
+        public void GetDestinationList_WithoutPublisherId_IsNull()
+        {
+            _fixture.SetPublisherId(null);
+            Assert.Null(_fixture.Controller.GetDestinationList());
+        }
+
+        private static string[] DocumentIds()
+        {
+            using (var manager = new HandoutsContentsManager())
+            {
+                return manager.GetAllDocumentIdList().ToArray();
+            }
+        }
+
+        private static LogUtilizeAnalisysPrinted PrintedThisMonth(DateTime date)
+        {
+            using (var log = new LogManager())
+            {
+                return log.GetAnalysisDataPrinted().SingleOrDefault(p => p.PrintedYear == date.Year && p.PrintedMonth == date.Month)
+                    ?? new LogUtilizeAnalisysPrinted();
+            }
+        }
+    }
+}
