@@ -172,6 +172,7 @@ namespace HandoutsWebServer
         {
             var publisher = new Publisher { Id = Guid.NewGuid().ToString("N") };
             _publishers.Add(publisher.Id, publisher);
+            Console.WriteLine("Publisher {0} minted; QR page: http://127.0.0.1:{1}/api/v1/publisher/qr?publisherId={0}", publisher.Id, _port);
             return Json(new { responseCode = Success, id = publisher.Id });
         }
 
