@@ -13,6 +13,10 @@ namespace HandoutsHost
         [STAThread]
         static void Main(string[] args)
         {
+            // Under Mono, HttpWebRequest completes on the window thread's synchronization context,
+            // which the plug-in's synchronous web calls from its windows would block for good.
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+
             var controller = new HandoutsController();
             controller.Start();
             Console.WriteLine("Handouts started. Commands: list, add, config, quit");

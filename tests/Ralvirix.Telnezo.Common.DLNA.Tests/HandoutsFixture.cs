@@ -36,6 +36,8 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
             // closes the same descriptor again; one handler kept for the run lets the tests stop and
             // start the media server in one process.
             System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += delegate { };
+            // As the example host does: Mono's web requests must not wait for the window's thread.
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
             Controller = new HandoutsController();
             Controller.Start();
         }
