@@ -18,11 +18,6 @@ namespace Ralvirix.Telnezo.Common.DLNA.Http
         /// </summary>
         private const int RECEIVE_TIMEOUT = 5000;
 
-        /// <summary>
-        /// リクエストライン・ヘッダの最大サイズ(バイト)
-        /// </summary>
-        private const int MAX_HEADER_SIZE = 65536;
-
         private TcpListener _listener;
 
         /// <summary>
@@ -117,10 +112,6 @@ namespace Ralvirix.Telnezo.Common.DLNA.Http
                 int searchFrom = (int)Math.Max(0, received.Length - 3);
                 received.Write(block, 0, count);
                 headerEnd = FindHeaderEnd(received.GetBuffer(), searchFrom, (int)received.Length);
-                if (headerEnd < 0 && received.Length > MAX_HEADER_SIZE)
-                {
-                    throw new TelnezoHttpListenerException();
-                }
             }
 
             byte[] data = received.GetBuffer();
@@ -158,7 +149,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Http
 
                 if (string.Equals(name, "Content-Length", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!long.TryParse(value, out contentLength) || contentLength < 0 || contentLength > int.MaxValue)
+                    if (!long.TryParse(value, out contentLength))
                     {
                         throw new TelnezoHttpListenerException();
                     }
