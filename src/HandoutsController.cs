@@ -143,35 +143,29 @@ namespace Ralvirix.Telnezo.Common.DLNA
         /// </summary>
         private HandoutsAddDocumentResult Deliver(string documentId, HandoutsContents contents)
         {
-            var targets = contents.Destinations.Select(id => new DestinationInfo() { DestinationId = id }).ToList();
-            var failed = new List<DestinationInfo>(targets);
+            // 通知できるまでは、指定された送信先をすべて失敗として扱う
+            var failed = contents.Destinations.Select(id => new DestinationInfo() { DestinationId = id }).ToList();
             try
             {
                 // DestinationIdは送信先一覧での1から始まる位置
                 var destinationList = NotificationManager.Instance.GetDestinationList() ?? new List<DestinationInfo>();
-                targets = destinationList.Where(d => contents.Destinations.Contains(d.DestinationId)).ToList();
-                failed = failed.Where(f => !targets.Exists(t => t.DestinationId == f.DestinationId)).ToList();
-
+                var targets = destinationList.Where(d => contents.Destinations.Contains(d.DestinationId)).ToList();
                 var failedDeviceIds = NotificationManager.Instance.Notify(documentId, targets.Select(t => t.DestinationDeviceId).ToList());
+
+                // 一覧にない送信先と、通知できなかった送信先が失敗
+                failed = failed.Where(f => !targets.Exists(t => t.DestinationId == f.DestinationId))
+                    .Concat(targets.Where(t => failedDeviceIds.Contains(t.DestinationDeviceId))).ToList();
                 using (var logManager = new LogManager())
                 {
-                    foreach (var target in targets)
+                    foreach (var target in targets.Where(t => !failedDeviceIds.Contains(t.DestinationDeviceId)))
                     {
-                        if (failedDeviceIds.Contains(target.DestinationDeviceId))
-                        {
-                            failed.Add(target);
-                        }
-                        else
-                        {
-                            logManager.LogDelivered(DateTime.Now, target.DestinationDeviceId, contents.NumberOfPages);
-                        }
+                        logManager.LogDelivered(DateTime.Now, target.DestinationDeviceId, contents.NumberOfPages);
                     }
                 }
             }
             catch (Exception ex)
             {
                 logger.Write(LogLevel.Warn, LogCategory, "Failed to notify the document", ex, true);
-                failed = targets;
             }
 
             var result = new HandoutsAddDocumentResult() { FailedDestinationInfo = failed };
