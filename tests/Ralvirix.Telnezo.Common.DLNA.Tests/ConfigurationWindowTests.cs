@@ -25,14 +25,13 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
         public void Window_ListsSelectsDeletesAndRefreshesTheRegisteredTablets()
         {
             var publisherId = _fixture.NewPublisher();
-            Register(publisherId, "tablet-a", "Tablet A");
-            Register(publisherId, "tablet-b", "Tablet B");
+            _fixture.RegisterTablet(publisherId, "tablet-a", "Tablet A");
+            _fixture.RegisterTablet(publisherId, "tablet-b", "Tablet B");
 
             var shown = Ui.Run(_fixture.Controller.ShowConfigurationWindow);
             var window = Ui.WaitFor<ConfigurationWindow>();
             var list = Ui.Find<ListView>(window, "RegisteredDeviceList");
             Func<string[]> names = () => Ui.Read(window, () => list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
-            Func<bool[]> checks = () => Ui.Read(window, () => list.Items.Cast<ListViewItem>().Select(i => i.Checked).ToArray());
             Ui.WaitUntil(window, () => list.Items.Count == 2);
             Assert.Equal(new[] { "Tablet A", "Tablet B" }, names());
 
@@ -48,7 +47,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
             Assert.Equal(new[] { "Tablet A" }, names());
             Assert.Equal(new[] { "Tablet A" }, _fixture.Controller.GetDestinationList().Select(d => d.DestinationName));
 
-            Register(publisherId, "tablet-c", "Tablet C");
+            _fixture.RegisterTablet(publisherId, "tablet-c", "Tablet C");
             Ui.Click(window, "RefreshButton");
             Ui.WaitUntil(window, () => list.Items.Count == 2);
             Assert.Equal(new[] { "Tablet A", "Tablet C" }, names());
@@ -104,12 +103,6 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
             Assert.Equal(0, Ui.Read(window, () => Ui.Find<ListView>(window, "RegisteredDeviceList").Items.Count));
             Ui.Click(window, "CloseButton");
             Assert.True(shown.Wait(10000));
-        }
-
-        private void Register(string publisherId, string deviceId, string name)
-        {
-            _fixture.Post(HandoutsFixture.WebServiceBase + "/v1/device/register",
-                "publisherId=" + publisherId + "&deviceId=" + deviceId + "&deviceName=" + Uri.EscapeDataString(name));
         }
     }
 }

@@ -50,7 +50,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
         {
             var publisherId = _fixture.NewPublisher();
             var deviceId = Guid.NewGuid().ToString("D");
-            Register(publisherId, deviceId, "Away tablet");
+            _fixture.RegisterTablet(publisherId, deviceId, "Away tablet");
 
             var result = _fixture.AddDocument("Web delivery", DateTime.Now, "Writer", 3, 1, 9);
 
@@ -77,12 +77,6 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
 
             Assert.Equal(new[] { "not-registered" }, failed);
             Assert.Equal(new[] { "not-registered" }, History(publisherId).Single()["destination"].Select(d => (string)d));
-        }
-
-        private void Register(string publisherId, string deviceId, string name)
-        {
-            _fixture.Post(HandoutsFixture.WebServiceBase + "/v1/device/register",
-                "publisherId=" + publisherId + "&deviceId=" + deviceId + "&deviceName=" + Uri.EscapeDataString(name));
         }
 
         private JArray History(string publisherId)

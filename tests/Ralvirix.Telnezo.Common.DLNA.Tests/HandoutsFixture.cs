@@ -82,6 +82,13 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
             return publisherId;
         }
 
+        /// <summary>Registers a tablet under the publisher at the web service stand-in, as a tablet does.</summary>
+        public void RegisterTablet(string publisherId, string deviceId, string name)
+        {
+            Post(WebServiceBase + "/v1/device/register",
+                "publisherId=" + publisherId + "&deviceId=" + deviceId + "&deviceName=" + Uri.EscapeDataString(name));
+        }
+
         /// <summary>Makes a PDF and its thumbnails and adds them through the controller.</summary>
         public HandoutsAddDocumentResult AddDocument(string jobName, DateTime printDate, string application, int pages, params uint[] destinations)
         {
