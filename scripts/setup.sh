@@ -6,6 +6,7 @@ command -v mono >/dev/null || missing+=(mono-complete)
 command -v xvfb-run >/dev/null || missing+=(xvfb xauth)
 command -v ip >/dev/null || missing+=(iproute2)
 command -v curl >/dev/null || missing+=(curl)
+command -v sqlite3 >/dev/null || missing+=(sqlite3)
 ldconfig -p | grep -q libsqlite3.so.0 || missing+=(libsqlite3-0)
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq

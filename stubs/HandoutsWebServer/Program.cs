@@ -1,6 +1,6 @@
-// Stand-in for the Handouts web service: an in-memory HTTP server on 127.0.0.1 that mints publisher
-// ids, registers tablets under them and records notify-device calls, optionally guarded like an
-// HTTP proxy that demands Basic proxy authentication.
+// Stand-in for the Handouts web service: an HTTP server on 127.0.0.1 that mints publisher ids,
+// registers tablets under them and records notify-device calls, keeping that state in a file when
+// one is given, optionally guarded like an HTTP proxy that demands Basic proxy authentication.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +19,7 @@ namespace HandoutsWebServer
     internal static class Program
     {
         private const string Usage =
-            "usage: mono HandoutsWebServer.exe --port <port> [--proxy-user <user> --proxy-password <password> [--realm <realm>]]";
+            "usage: mono HandoutsWebServer.exe --port <port> [--state <file>] [--proxy-user <user> --proxy-password <password> [--realm <realm>]]";
 
         private static int Main(string[] args)
         {
@@ -27,7 +27,7 @@ namespace HandoutsWebServer
             Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
 
             int port = 0;
-            string user = null, password = null, realm = "Handouts Proxy";
+            string state = null, user = null, password = null, realm = "Handouts Proxy";
 
             for (int i = 0; i < args.Length; i += 2)
             {
@@ -35,6 +35,7 @@ namespace HandoutsWebServer
                 switch (value == null ? null : args[i])
                 {
                     case "--port": int.TryParse(value, out port); break;
+                    case "--state": state = value; break;
                     case "--proxy-user": user = value; break;
                     case "--proxy-password": password = value; break;
                     case "--realm": realm = value; break;
@@ -48,7 +49,7 @@ namespace HandoutsWebServer
                 return 2;
             }
 
-            var service = new HandoutsService(port, user, password, realm);
+            var service = new HandoutsService(port, state, user, password, realm);
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Console.WriteLine(
@@ -66,7 +67,8 @@ namespace HandoutsWebServer
 
     /// <summary>
     /// The service state and the HTTP handling: one request per connection, answered with
-    /// Content-Length and "Connection: close".
+    /// Content-Length and "Connection: close". The state file, if any, is read at the start and
+    /// written after each change.
     /// </summary>
     internal class HandoutsService
     {
@@ -74,14 +76,21 @@ namespace HandoutsWebServer
         private static readonly string Failure = 0x30FF9999.ToString();
 
         private readonly int _port;
+        private readonly string _stateFile;
         private readonly string _proxyUser;
         private readonly string _proxyPassword;
         private readonly string _realm;
         private readonly Dictionary<string, Publisher> _publishers = new Dictionary<string, Publisher>();
 
-        public HandoutsService(int port, string proxyUser, string proxyPassword, string realm)
+        public HandoutsService(int port, string stateFile, string proxyUser, string proxyPassword, string realm)
         {
             _port = port;
+            _stateFile = stateFile;
+            if (stateFile != null && File.Exists(stateFile))
+            {
+                JsonConvert.PopulateObject(File.ReadAllText(stateFile), _publishers);
+            }
+
             _proxyUser = proxyUser;
             _proxyPassword = proxyPassword;
             _realm = realm;
@@ -172,6 +181,7 @@ namespace HandoutsWebServer
         {
             var publisher = new Publisher { Id = Guid.NewGuid().ToString("N") };
             _publishers.Add(publisher.Id, publisher);
+            Save();
             Console.WriteLine("Publisher {0} minted; QR page: http://127.0.0.1:{1}/api/v1/publisher/qr?publisherId={0}", publisher.Id, _port);
             return Json(new { responseCode = Success, id = publisher.Id });
         }
@@ -213,6 +223,7 @@ namespace HandoutsWebServer
 
             publisher.Address = First(form, "publisherAddress");
             publisher.Port = First(form, "publisherPort");
+            Save();
             return Json(new { responseCode = Success });
         }
 
@@ -226,6 +237,7 @@ namespace HandoutsWebServer
 
             List<string> removed = All(form, "deviceId");
             publisher.Devices.RemoveAll(d => removed.Contains(d.DeviceId));
+            Save();
             return Json(new { responseCode = Success });
         }
 
@@ -254,6 +266,7 @@ namespace HandoutsWebServer
                 Destination = All(form, "destination")
             };
             publisher.History.Add(notification);
+            Save();
 
             List<string> failed = notification.Destination
                 .Where(d => !publisher.Devices.Any(device => device.DeviceId == d))
@@ -281,6 +294,7 @@ namespace HandoutsWebServer
                 device.DeviceName = deviceName;
             }
 
+            Save();
             return Json(new { responseCode = Success });
         }
 
@@ -288,6 +302,17 @@ namespace HandoutsWebServer
         {
             Publisher publisher = Find(query);
             return publisher == null ? Error() : Json(publisher.History);
+        }
+
+        /// <summary>
+        /// Writes every publisher to the state file, if one was given.
+        /// </summary>
+        private void Save()
+        {
+            if (_stateFile != null)
+            {
+                File.WriteAllText(_stateFile, JsonConvert.SerializeObject(_publishers, Formatting.Indented));
+            }
         }
 
         private Publisher Find(Dictionary<string, List<string>> values)
