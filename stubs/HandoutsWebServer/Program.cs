@@ -209,7 +209,10 @@ namespace HandoutsWebServer
                 + " --data-urlencode deviceId=&lt;device id&gt; --data-urlencode \"deviceName=&lt;name&gt;\" "
                 + baseUrl + "/v1/device/register</pre>\n"
                 + "<p>The Tablet stand-in does the same with <code>--web " + baseUrl + " --publisher " + id
-                + "</code>.</p>\n</body></html>";
+                + "</code>.</p>\n"
+                + (publisher.Address == null ? string.Empty : "<p>Publisher address: " + WebUtility.HtmlEncode(publisher.Address)
+                    + ", port " + WebUtility.HtmlEncode(publisher.Port) + "</p>\n")
+                + "</body></html>";
             return new Reply(200, "OK", "text/html; charset=utf-8", html);
         }
 

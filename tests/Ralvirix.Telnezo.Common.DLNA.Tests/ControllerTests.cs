@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -9,14 +11,17 @@ using Ralvirix.Telnezo.Common.DLNA.ContentsManager;
 using Ralvirix.Telnezo.Common.DLNA.Context;
 using Ralvirix.Telnezo.Common.DLNA.Logging;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 namespace Ralvirix.Telnezo.Common.DLNA.Tests
 {
     /// <summary>
-    /// HandoutsController as the host calls it: start and stop, adding documents, the watcher's
-    /// merge and the destination list.
+    /// HandoutsController as the host calls it: start and stop, the address change report, adding
+    /// documents, the watcher's merge and the destination list.
     /// </summary>
     [Collection("Handouts")]
+    [TestCaseOrderer("Ralvirix.Telnezo.Common.DLNA.Tests.ByNameOrderer", "Ralvirix.Telnezo.Common.DLNA.Tests")]
     public class ControllerTests
     {
         private readonly HandoutsFixture _fixture;
@@ -24,6 +29,32 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
         public ControllerTests(HandoutsFixture fixture)
         {
             _fixture = fixture;
+        }
+
+        [Fact]
+        public void AddressChange_SendsTheAddressAndPortToTheWebService()
+        {
+            var publisherId = _fixture.NewPublisher();
+            var expected = "Publisher address: " + RDLNAContext.CurrentContext.HostIPAddress + ", port " + RDLNAContext.CurrentContext.PublishedPort;
+            string contentType, page = string.Empty;
+            byte[] body;
+
+            // The tests run as root in their own network namespace, where lo may take one more address.
+            Process.Start(new ProcessStartInfo("ip", "addr add 127.0.0.2/32 dev lo") { UseShellExecute = false }).WaitForExit();
+            try
+            {
+                for (int i = 0; i < 100 && !page.Contains(expected); i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    _fixture.Get(HandoutsFixture.WebServiceBase + "/v1/publisher/qr?publisherId=" + publisherId, out contentType, out body);
+                    page = Encoding.UTF8.GetString(body);
+                }
+            }
+            finally
+            {
+                Process.Start(new ProcessStartInfo("ip", "addr del 127.0.0.2/32 dev lo") { UseShellExecute = false }).WaitForExit();
+            }
+            Assert.Contains(expected, page);
         }
 
         [Fact]
@@ -174,6 +205,19 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
                 return log.GetAnalysisDataPrinted().SingleOrDefault(p => p.PrintedYear == date.Year && p.PrintedMonth == date.Month)
                     ?? new LogUtilizeAnalisysPrinted();
             }
+        }
+    }
+
+    /// <summary>
+    /// Runs a class's tests in the order of their names. Under Mono 6.8 a media server started again
+    /// in the same process gets no address-change events, so the address change test must come
+    /// before the restart.
+    /// </summary>
+    public class ByNameOrderer : ITestCaseOrderer
+    {
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+        {
+            return testCases.OrderBy(testCase => testCase.TestMethod.Method.Name);
         }
     }
 }
