@@ -265,8 +265,15 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
                 }
 
                 // The merge runs outside the queue lock so watcher events can keep queuing while
-                // it works.
-                MergeDocument();
+                // it works. A failed merge is only logged, so the worker goes on to clear its flag.
+                try
+                {
+                    MergeDocument();
+                }
+                catch (Exception ex)
+                {
+                    logger.Write(LogLevel.Warn, LogCategory, "Merge Document", ex, stackTrace: true);
+                }
             }
         }
 

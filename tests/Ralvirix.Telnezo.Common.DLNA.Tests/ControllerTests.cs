@@ -60,9 +60,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
         [Fact]
         public void Start_MadeTheDatabase_RestartKeepsTheUuid_StopSaysByeByeAndClosesThePort()
         {
-            var database = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Ralvirix", "TELNEZO Handouts", "Settings", "HandoutsContent.sdf");
-            Assert.True(File.Exists(database));
+            Assert.True(File.Exists(Database));
             var uuid = RDLNAContext.CurrentContext.UniqueServerName;
             var port = RDLNAContext.CurrentContext.PublishedPort;
 
@@ -161,6 +159,18 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
         [Fact]
         public void DeletingTheStoredPdf_MakesTheWatcherDropTheDocument()
         {
+            // A merge that cannot open the database is logged, and the watcher merges again later.
+            File.Move(Database, Database + ".away");
+            try
+            {
+                HandoutsFileSystemWatcher.Instance.Enqueue();
+                System.Threading.Thread.Sleep(500);
+            }
+            finally
+            {
+                File.Move(Database + ".away", Database);
+            }
+
             _fixture.AddDocument("Deleted soon", DateTime.Now, "Writer", 1);
             int total;
             var documentId = HandoutsFixture.Titles(_fixture.Browse("1", "BrowseDirectChildren", out total)).Single(t => t.Value == "Deleted soon").Key;
@@ -188,6 +198,15 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
         {
             _fixture.SetPublisherId(null);
             Assert.Null(_fixture.Controller.GetDestinationList());
+        }
+
+        private static string Database
+        {
+            get
+            {
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    "Ralvirix", "TELNEZO Handouts", "Settings", "HandoutsContent.sdf");
+            }
         }
 
         private static string[] DocumentIds()
