@@ -60,6 +60,12 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                 }
             }
 
+            // no print document to notify: every destination failed
+            if (container == null)
+            {
+                return destinationList;
+            }
+
             // notify for publisher ID
             List<string> notifiedIds = notifyService.NotifyAllDevice(publisherId, documentId, container.ContainerName, container.ChildCount, documentInfoContent, destinationList);
             return notifiedIds;

@@ -79,6 +79,16 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
             Assert.Equal(new[] { "not-registered" }, History(publisherId).Single()["destination"].Select(d => (string)d));
         }
 
+        [Fact]
+        public void WebServiceNotificator_UnknownDocument_FailsEveryDestination()
+        {
+            var publisherId = _fixture.NewPublisher();
+            var destinations = new List<string>() { "not-notified" };
+
+            Assert.Equal(destinations, new ApnsNotificator().Notify("no-such-document", destinations));
+            Assert.Empty(History(publisherId));
+        }
+
         private JArray History(string publisherId)
         {
             string contentType;
