@@ -321,7 +321,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
         {
             if (string.IsNullOrEmpty(baseUrl) || string.IsNullOrEmpty(relativeUrl))
             {
-                return baseUrl ?? relativeUrl;
+                return string.IsNullOrEmpty(baseUrl) ? relativeUrl : baseUrl;
             }
 
             if (relativeUrl.StartsWith("http:"))
@@ -437,6 +437,11 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
         {
             // get device
             var device = this.GetDescription<DeviceDescription>(ssdpInfo["LOCATION"]);
+            if (device == null)
+            {
+                return false;
+            }
+
             var deviceService = device.DeviceInfo.ServiceList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.DeviceDescription.Service d) { return "urn:schemas-upnp-org:service:ContentDirectory:1".Equals(d.ServiceType); });
 
             string location = ssdpInfo["LOCATION"];
@@ -454,6 +459,11 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                     UPnPDesc documentUrl = container.Desc.Find(delegate(UPnPDesc d) { return string.Equals(d.DescId, "DocumentURL"); });
                     contentUrl = documentUrl == null ? string.Empty : documentUrl.Content;
                 }
+            }
+
+            if (container == null)
+            {
+                return false;
             }
 
             // create document object for posting Create Object request
@@ -492,15 +502,20 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
 
             // request
             IAsyncResult result = request.BeginGetResponse(null, null);
-            result.AsyncWaitHandle.WaitOne(5000);
+            if (!result.AsyncWaitHandle.WaitOne(5000))
+            {
+                request.Abort();
+            }
 
             try
             {
                 // response
-                HttpWebResponse response = request.EndGetResponse(result) as HttpWebResponse;
-                if (response.StatusCode != HttpStatusCode.OK)
+                using (HttpWebResponse response = request.EndGetResponse(result) as HttpWebResponse)
                 {
-                    return false;
+                    if (response.StatusCode != HttpStatusCode.OK)
+                    {
+                        return false;
+                    }
                 }
             }
             catch

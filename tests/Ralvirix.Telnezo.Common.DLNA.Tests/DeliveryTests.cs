@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -41,8 +42,29 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
             Assert.Empty(result.FailedDestinationInfo);
             var received = Directory.GetFiles(folder, "*.pdf").Single();
             Assert.Equal("%PDF-1.4 Local delivery", File.ReadAllText(received));
-            Assert.Empty(History(publisherId));
             Assert.Equal(2, Delivered(deviceId).NumberOfPages);
+
+            // Two more to the same tablet: each answer is closed, so its connection serves the next.
+            _fixture.AddDocument("Second delivery", DateTime.Now, "Writer", 1, destination.DestinationId);
+            _fixture.AddDocument("Third delivery", DateTime.Now, "Writer", 1, destination.DestinationId);
+            Assert.Equal(3, Directory.GetFiles(folder, "*.pdf").Length);
+            Assert.Empty(History(publisherId));
+        }
+
+        [Fact]
+        public void TabletThatDoesNotAnswer_IsGivenUpAfterFiveSeconds_AndNotifiedThroughTheWebService()
+        {
+            var publisherId = _fixture.NewPublisher();
+            var deviceId = Guid.NewGuid().ToString("D");
+            _fixture.StartStub("Tablet", "--device-id", deviceId, "--name", "Slow tablet", "--folder", Path.Combine(_fixture.WorkFolder, deviceId),
+                "--web", HandoutsFixture.WebServiceBase, "--publisher", publisherId, "--answer-delay", "600");
+
+            var watch = Stopwatch.StartNew();
+            var result = _fixture.AddDocument("Slow delivery", DateTime.Now, "Writer", 1, 1);
+
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 30);
+            Assert.Empty(result.FailedDestinationInfo);
+            Assert.Equal(new[] { deviceId }, History(publisherId).Single()["destination"].Select(d => (string)d));
         }
 
         [Fact]
