@@ -80,9 +80,12 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
                     }
 
                     var asyncResult = request.BeginGetResponse(null, null);
-                    // The wait is 100 ms longer than SERVICE_TIMEOUT. EndGetResponse still blocks
-                    // if the wait ends first.
-                    asyncResult.AsyncWaitHandle.WaitOne(40 * 1000 + 100);
+                    // The wait is 100 ms longer than SERVICE_TIMEOUT; a request still pending then is
+                    // aborted, so EndGetResponse throws instead of blocking.
+                    if (!asyncResult.AsyncWaitHandle.WaitOne(40 * 1000 + 100))
+                    {
+                        request.Abort();
+                    }
                     var response = request.EndGetResponse(asyncResult) as HttpWebResponse;
 
                     if (response.StatusCode != HttpStatusCode.OK)
@@ -156,6 +159,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
                                     IsStored = true
                                 };
                                 isStoredAuthInfo = true;
+                                errorResponse.Close();
                                 continue;
                             }
                             else
@@ -168,6 +172,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
                         // example realm="corp" gives corp. If nothing matches, the realm stays
                         // empty.
                         var authenticate = errorResponse.Headers[HttpResponseHeader.ProxyAuthenticate];
+                        errorResponse.Close();
 
                         Regex r = new Regex("realm[^\\\"]*\"([^\"]*)\"");
                         string realm = string.Empty;
