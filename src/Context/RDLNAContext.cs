@@ -59,7 +59,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Context
 						return address.ToString();
 					}
 				}
-				return IPAddress.IPv6Loopback.ToString();
+				return IPAddress.Loopback.ToString();
 			}
 		}
 		/// <summary>Ipv6用のアドレスです。</summary>

@@ -23,8 +23,9 @@ namespace Ralvirix.Telnezo.Common.DLNA.DataAccess {
 			// Open happens only once; later calls return the same open connection, so callers must
 			// never close it themselves.
 			if (_currentConnection == null) {
-				_currentConnection = this.CreateConnection();
-				_currentConnection.Open();
+				var connection = this.CreateConnection();
+				connection.Open();
+				_currentConnection = connection;
 			}
 
 			return _currentConnection;

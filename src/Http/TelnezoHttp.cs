@@ -291,9 +291,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Http
             // Content Length: 書き込み
             //
             headerLine = string.Format("Content-Length: {0}\r\n", ContentLength);
-            // This line alone is encoded with ContentEncoding; the header is ASCII, so a UTF-8 or
-            // other ASCII-compatible encoding gives the same bytes.
-            responseWriter.Write(ContentEncoding.GetBytes(headerLine));
+            responseWriter.Write(Encoding.UTF8.GetBytes(headerLine));
 
             //
             // Http Header 書き込み

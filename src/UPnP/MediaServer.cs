@@ -132,7 +132,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
             var context = RDLNAContext.CurrentContext;
             var headers = response.Headers;
             headers.Add(new KeyValuePair<string, string>("Server", context.ServerName));
-            headers.Add(new KeyValuePair<string, string>("Pragma", "no-cashe"));
+            headers.Add(new KeyValuePair<string, string>("Pragma", "no-cache"));
             headers.Add(new KeyValuePair<string, string>("EXT", String.Empty));
         }
 
@@ -329,7 +329,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
         protected virtual void ImageDeviceIcon(HttpRequestEventArgs e)
         {
             // The embedded icon is re-encoded as PNG on every request; nothing is cached.
-            var image = Ralvirix.Telnezo.Common.DLNA.Properties.Resources.DeviceIcon;
+            using (var image = Ralvirix.Telnezo.Common.DLNA.Properties.Resources.DeviceIcon)
             using (var memStr = new MemoryStream())
             {
                 image.Save(memStr, System.Drawing.Imaging.ImageFormat.Png);
@@ -424,11 +424,11 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
             var manager = new HandoutsContentsManager();
 
             // A Thumbnail path needs four segments (parts[3]); with exactly three the index fails
-            // and the empty catch drops the request with no response written.
+            // and the empty catch leaves the request unhandled, so HttpServer answers 404.
             if (parts.Length >= 3) {
                 try {
                     // For any other prefix the path stays empty, ReadAllBytes throws, and the
-                    // catch leaves the request unanswered.
+                    // catch leaves the request to HttpServer's 404.
                     var FileFullPath = string.Empty;
                     string ContentsType = null;
                     if(string.Equals(@"Thumbnail", parts[1])){

@@ -135,8 +135,10 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
             }
             catch (Exception e)
             {
-                // Socket setup failures are wrapped and rethrown, so the alive announcement is
-                // only sent after a successful start.
+                // Socket setup failures close the socket and are wrapped and rethrown, so the alive
+                // announcement is only sent after a successful start.
+                _listener?.Close();
+                _listener = null;
                 throw new Exceptions.HandoutsException(547487745, "SSDP Receiver Start", e);
             }
 
@@ -156,15 +158,16 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
             // thread still sleeping or sending.
             _isAlive = false;
 
-            // The byebye is sent before the socket is shut down, but its NT is upnp:rootdevice,
-            // while Start announced the MediaServer device type.
-            SendSSDPByeBye("upnp:rootdevice");
+            // The byebye is sent before the socket is shut down, for the device type that Start
+            // announced.
+            SendSSDPByeBye(@"urn:schemas-upnp-org:device:MediaServer:1");
 
             try
             {
                 if (_listener != null)
                 {
                     _listener.Shutdown(SocketShutdown.Both);
+                    _listener.Close();
                     _listener = null;
                 }
 
@@ -358,9 +361,8 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                             var message = Encoding.UTF8.GetString(receiveBytes, 0, receiveBytesLength);
                             int delay = 0;
                             var responseMessage = ProcessSSDP(message, out delay);
-                            // A null result means no reply. An M-SEARCH for an unlisted target
-                            // returns null; an unknown command returns the empty string and is
-                            // queued as an empty datagram.
+                            // A null result means no reply: an M-SEARCH for an unlisted target, a
+                            // NOTIFY or an unknown command.
                             if (responseMessage is null)
                             { 
                                 //ブロードキャストやマルチキャストの受信（他機器のMSEARCH等）では
@@ -404,7 +406,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
         private string ProcessSSDP(string receiveMessage, out int delay)
         {
             var ssdpHeader = SSDPHelper.ParseSSDPMessage(receiveMessage);
-            var response = string.Empty;
+            string response = null;
 
             // The parser must always supply the "CommandType" key; without it the indexer throws
             // and the receiver loop logs and drops the packet.
