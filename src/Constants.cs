@@ -246,85 +246,85 @@ namespace Ralvirix.Telnezo.Common.DLNA
 
         /// <summary>レスポンスOKCODE
         /// </summary>
-        public const int API_RESPONSE_OK = unchecked((int)0x30000000);
+        public const int API_RESPONSE_OK = 0x30000000;
 
         /// <summary>レスポンスエラーCODE
         /// </summary>
-        public const int API_RESPONSE_UNKNOWN_ERROR = unchecked((int)0x30FF9999);
+        public const int API_RESPONSE_UNKNOWN_ERROR = 0x30FF9999;
 
         /// <summary>
         /// 不明なエラー
         /// </summary>
-        public const int ERROR_CODE_UNKNOWN = unchecked((int)0x20FF9999);
+        public const int ERROR_CODE_UNKNOWN = 0x20FF9999;
 
         /// <summary>
         /// 設定不明エラー
         /// </summary>
-        public const int ERROR_CODE_CONFIG_UNKNOWN = unchecked((int)0x20100001);
+        public const int ERROR_CODE_CONFIG_UNKNOWN = 0x20100001;
 
         /// <summary>設定ネットワークエラー
         /// </summary>
-        public const int ERROR_CODE_CONFIG_NETWORK = unchecked((int)0x20100002);
+        public const int ERROR_CODE_CONFIG_NETWORK = 0x20100002;
 
         /// <summary>ドキュメントフォルダエラー
         /// </summary>
-        public const int ERROR_CODE_ADD_DOC_FOLDER = unchecked((int)0x20200001);
+        public const int ERROR_CODE_ADD_DOC_FOLDER = 0x20200001;
 
         /// <summary>PDFドキュメント未研修エラー
         /// </summary>
-        public const int ERROR_CODE_ADD_DOC_PDF_NOT_FOUND = unchecked((int)0x20200002);
+        public const int ERROR_CODE_ADD_DOC_PDF_NOT_FOUND = 0x20200002;
 
         /// <summary>サムネイル生成エラー
         /// </summary>
-        public const int ERROR_CODE_ADD_DOC_THUMBNAIL = unchecked((int)0x20200003);
+        public const int ERROR_CODE_ADD_DOC_THUMBNAIL = 0x20200003;
 
         /// <summary>データ生成エラー
         /// </summary>
-        public const int ERROR_CODE_ADD_DOC_INVALID_METADATA = unchecked((int)0x20200004);
+        public const int ERROR_CODE_ADD_DOC_INVALID_METADATA = 0x20200004;
 
         /// <summary>配信SSDPエラー
         /// </summary>
-        public const int ERROR_CODE_DELIVERY_SSDP = unchecked((int)0x20A30001);
+        public const int ERROR_CODE_DELIVERY_SSDP = 0x20A30001;
 
         /// <summary>配信バリデーションエラー
         /// </summary>
-        public const int ERROR_CODE_DELIVERY_VALIDATION = unchecked((int)0x20A30002);
+        public const int ERROR_CODE_DELIVERY_VALIDATION = 0x20A30002;
 
         /// <summary>データ追加エラー
         /// </summary>
-        public const int ERROR_CODE_DELIVERY_CREATE_OBJECT = unchecked((int)0x20A30003);
+        public const int ERROR_CODE_DELIVERY_CREATE_OBJECT = 0x20A30003;
 
         /// <summary>UPnPエラー
         /// </summary>
-        public const int ERROR_CODE_UPNP = unchecked((int)0x20400001);
+        public const int ERROR_CODE_UPNP = 0x20400001;
 
         /// <summary> HTTPエラー開始 ~ + 999
         /// </summary>
-        public const int ERROR_CODE_HTTP_BASE = unchecked((int)0x20500000);
+        public const int ERROR_CODE_HTTP_BASE = 0x20500000;
 
         /// <summary>WEBAPI不正レスポンスエラー
         /// </summary>
-        public const int ERROR_CODE_WEBAPI_INVALID_RESPONSE = unchecked((int)0x20A60001);
+        public const int ERROR_CODE_WEBAPI_INVALID_RESPONSE = 0x20A60001;
 
         /// <summary>サーバー開始エラー
         /// </summary>
-        public const int ERROR_CODE_HTTPSERVER_START = unchecked((int)0x20A10001);
+        public const int ERROR_CODE_HTTPSERVER_START = 0x20A10001;
 
         /// <summary>サーバー停止エラー
         /// </summary>
-        public const int ERROR_CODE_HTTPSERVER_STOP = unchecked((int)0x20A10002);
+        public const int ERROR_CODE_HTTPSERVER_STOP = 0x20A10002;
 
         /// <summary>SSDPソケット開始エラー
         /// </summary>
-        public const int ERROR_CODE_SSDP_SOCKET_OPEN = unchecked((int)0x20A20001);
+        public const int ERROR_CODE_SSDP_SOCKET_OPEN = 0x20A20001;
 
         /// <summary>SSDPソケット停止エラー
         /// </summary>
-        public const int ERROR_CODE_SSDP_SOCKET_CLOSE = unchecked((int)0x20A20002);
+        public const int ERROR_CODE_SSDP_SOCKET_CLOSE = 0x20A20002;
 
         /// <summary>HTTP接続エラー
         /// </summary>
-        public const int ERROR_CODE_HTTP_CONNECTION = unchecked((int)0x20510600);
+        public const int ERROR_CODE_HTTP_CONNECTION = 0x20510600;
         #endregion
 
 

@@ -67,7 +67,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Exceptions
         /// constructor
         /// </summary>
         public TelnezoHttpListenerException() 
-            : base(553621913) // 0x20FF9999
+            : base(Constants.ERROR_CODE_UNKNOWN)
         {
         }
     }

@@ -15,21 +15,21 @@ namespace Ralvirix.Telnezo.Common.DLNA.Exceptions
 		/// With no arguments this uses UPnP error 401, Invalid Action.
 		/// </summary>
 		public UPnPException()
-			: this("401", "Invalid Action - No action by that name at the service.")
+			: this(Constants.UPNP_ERROR_CODE_INVALID_ACTION, Constants.UPNP_ERROR_DESC_INVALID_ACTION)
 		{
 		}
 		/// <summary>
 		/// The UPnP code is kept as a string; the base exception always gets the same fixed code.
 		/// </summary>
 		public UPnPException(string errorCode, string errorDescription)
-			: base(541065217, errorDescription)
+			: base(Constants.ERROR_CODE_UPNP, errorDescription)
 		{
 			this.ErrorCode = errorCode;
 			this.ErrorDescription = errorDescription;
 		}
 
 		public UPnPException(string errorCode, string errorDescription, Exception innerException)
-			: base(541065217, errorDescription, innerException)
+			: base(Constants.ERROR_CODE_UPNP, errorDescription, innerException)
 		{
 			this.ErrorCode = errorCode;
 			this.ErrorDescription = errorDescription;

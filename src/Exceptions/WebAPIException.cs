@@ -20,7 +20,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Exceptions
 		/// <summary>
 		/// The HTTP status is ORed into the base code for the exception's own code.
 		/// </summary>
-		public WebAPIException(string url, HttpStatusCode status) : base(542113792 | (int)status)
+		public WebAPIException(string url, HttpStatusCode status) : base(Constants.ERROR_CODE_HTTP_BASE | (int)status)
 		{
 			this.Url = url;
 			this.HttpStatus = status;
@@ -29,7 +29,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Exceptions
 			// before the OR.
 			int statusId = (int)status;
 			string statusText = string.Format("{0}", statusId);
-			this.APIResponseCode = 542113792 | int.Parse(statusText, System.Globalization.NumberStyles.HexNumber);
+			this.APIResponseCode = Constants.ERROR_CODE_HTTP_BASE | int.Parse(statusText, System.Globalization.NumberStyles.HexNumber);
 
 			this.HasMessage = false;
 		}

@@ -41,7 +41,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Http
 			{
 				// Listener failures, such as a port already in use, are wrapped with the start
 				// error code.
-				throw new HandoutsException(547422209, "HttpServer Start", ex);
+				throw new HandoutsException(Constants.ERROR_CODE_HTTPSERVER_START, "HttpServer Start", ex);
 			}
 			this.logger.Write(LogLevel.Trace, LogCategory, "Start End");
 		}
@@ -69,7 +69,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Http
 			}
 			catch (Exception ex)
 			{
-				throw new HandoutsException(547422210, "HttpServer Stop", ex);
+				throw new HandoutsException(Constants.ERROR_CODE_HTTPSERVER_STOP, "HttpServer Stop", ex);
 			}
 			this.logger.Write(LogLevel.Trace, LogCategory, "Stop End");
 		}

@@ -103,7 +103,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
             catch (Exception exp)
             {
                 throw new HandoutsException(
-                                    547553281,
+                                    Constants.ERROR_CODE_DELIVERY_SSDP,
                                     "Caught exception in LocalNetworkNotificator SSDP Discovery.",
                                     exp);
             }
@@ -150,7 +150,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
         {
             string uniqueServerName = string.Format("uuid:{0}", destination);
 
-            int errorCode = 547553282;
+            int errorCode = Constants.ERROR_CODE_DELIVERY_VALIDATION;
 
             // Validating device and service description
             try
@@ -160,7 +160,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                     return false;
                 }
 
-                errorCode = 547553283;
+                errorCode = Constants.ERROR_CODE_DELIVERY_CREATE_OBJECT;
 
                 // create print job on the target device
                 if (!this.CreateResource(documentId, ssdpInfo))
@@ -220,7 +220,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                 discoverySocket.SetSocketOption(
                                         SocketOptionLevel.IP,
                                         SocketOptionName.MulticastTimeToLive,
-                                        (int)2);
+                                        2);
                 discoverySocket.SetSocketOption(
                                         SocketOptionLevel.IP,
                                         SocketOptionName.MulticastLoopback,

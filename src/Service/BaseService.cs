@@ -82,7 +82,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
                     var asyncResult = request.BeginGetResponse(null, null);
                     // The wait is 100 ms longer than SERVICE_TIMEOUT; a request still pending then is
                     // aborted, so EndGetResponse throws instead of blocking.
-                    if (!asyncResult.AsyncWaitHandle.WaitOne(40 * 1000 + 100))
+                    if (!asyncResult.AsyncWaitHandle.WaitOne(SERVICE_TIMEOUT + 100))
                     {
                         request.Abort();
                     }
@@ -203,7 +203,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
                     }
 
                     // Non-protocol failures such as timeouts or DNS errors are not retried.
-                    throw new WebAPIException(url, 0x20510600, wex.Message);
+                    throw new WebAPIException(url, Constants.ERROR_CODE_HTTP_CONNECTION, wex.Message);
                 }
             }
 
@@ -239,7 +239,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
             {
                 // This value is used only when the JSON deserializes to null; TryParse overwrites
                 // it otherwise.
-                int retValue = 0x30FF9999;
+                int retValue = Constants.API_RESPONSE_UNKNOWN_ERROR;
 
                 if (response == null)
                 {
@@ -249,10 +249,10 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
                 var responseCode = responseCodeSelector(response);
                 if (!int.TryParse(responseCode, out retValue))
                 {
-                    retValue = 0x20A60001;
+                    retValue = Constants.ERROR_CODE_WEBAPI_INVALID_RESPONSE;
                 }
 
-                if (retValue != 0x30000000)
+                if (retValue != Constants.API_RESPONSE_OK)
                 {
                     throw new WebAPIException(url, retValue);
                 }

@@ -139,7 +139,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                 // announcement is only sent after a successful start.
                 _listener?.Close();
                 _listener = null;
-                throw new Exceptions.HandoutsException(547487745, "SSDP Receiver Start", e);
+                throw new Exceptions.HandoutsException(Constants.ERROR_CODE_SSDP_SOCKET_OPEN, "SSDP Receiver Start", e);
             }
 
             SendSSDPAlive(@"urn:schemas-upnp-org:device:MediaServer:1");
@@ -188,7 +188,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
             }
             catch (Exception e)
             {
-                throw new Exceptions.HandoutsException(547487746, "SSDP Receiver Stop", e);
+                throw new Exceptions.HandoutsException(Constants.ERROR_CODE_SSDP_SOCKET_CLOSE, "SSDP Receiver Stop", e);
             }
             
             logger.Write(LogLevel.Trace, LogCategory, "Stop End");
