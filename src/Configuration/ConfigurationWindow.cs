@@ -45,8 +45,8 @@ namespace Ralvirix.Telnezo.Common.DLNA.Configuration
             {
                 // These keys must match the ImageKey strings set on the list items. They are added
                 // once, when the form loads.
-                DeviceImageList.Images.Add("Unselected", Resources.TabletIcon);
-                DeviceImageList.Images.Add("Selected", Resources.TabletIconSelected);
+                DeviceImageList.Images.Add(DestinationListItem.IconKeyUnselected, Resources.TabletIcon);
+                DeviceImageList.Images.Add(DestinationListItem.IconKeySelected, Resources.TabletIconSelected);
 
                 using (HandoutsConfig handoutsConfig = new HandoutsConfig())
                 {
@@ -87,7 +87,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Configuration
             foreach (DestinationInfo destinationInfo in destinationList)
             {
                 ListViewItem listItem = new DestinationListItem(destinationInfo);
-                listItem.ImageKey = "Unselected";
+                listItem.ImageKey = DestinationListItem.IconKeyUnselected;
 
                 RegisteredDeviceList.Items.Add(listItem);
             }

@@ -15,8 +15,8 @@ namespace Ralvirix.Telnezo.Common.DLNA.Configuration {
 			var dbpath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 			// The database lives under the current user's local application data, so each Windows
 			// user has separate settings.
-			dbpath = Path.Combine(dbpath, "Ralvirix", "TELNEZO Handouts", "Settings");
-			dbpath = Path.Combine(dbpath, "HandoutsContent.sdf");
+			dbpath = Path.Combine(dbpath, Constants.PATH_VENDOR_NAME, Constants.PATH_PRODUCT_NAME, Constants.PATH_SETTINGS_NAME);
+			dbpath = Path.Combine(dbpath, Constants.PATH_DATABASE_NAME);
 
 			var connectionString = string.Format("Data Source={0};", dbpath);
 			this.ConnectionString = connectionString;

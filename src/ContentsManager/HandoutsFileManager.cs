@@ -27,7 +27,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
 			// Thumbnails live under the per-user local application data folder, one subfolder per
 			// document ID.
 			string workPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-			string workBasePath = Path.GetFullPath(Path.Combine(workPath, "Ralvirix", "TELNEZO Handouts", "Thumbnails"));
+			string workBasePath = Path.GetFullPath(Path.Combine(workPath, Constants.PATH_VENDOR_NAME, Constants.PATH_PRODUCT_NAME, Constants.PATH_THUMBNAILS_NAME));
 			// GetFullPath resolves any ".." in the ID, so the containment check below sees the
 			// final folder.
 			string workFolderPath = Path.GetFullPath(Path.Combine(workBasePath, documentId));
@@ -225,7 +225,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
 			// Documents are stored under the user's Documents folder, which the PDF search walks
 			// recursively.
 			string workPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-			string workFolderPath = Path.Combine(workPath, "RALVIRIX TELNEZO Handouts");
+			string workFolderPath = Path.Combine(workPath, Constants.PATH_DOCUMENT_FOLDER_NAME);
 			return workFolderPath;
 		}
 

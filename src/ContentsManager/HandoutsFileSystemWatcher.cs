@@ -123,7 +123,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
 
             // Only the entry named exactly by this filter inside the Personal folder is watched,
             // not the files below it.
-            _watcher = new FileSystemWatcher(path, @"RALVIRIX TELNEZO Handouts");
+            _watcher = new FileSystemWatcher(path, Constants.PATH_DOCUMENT_FOLDER_NAME);
             _watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite;
             _watcher.Changed += new FileSystemEventHandler(OnChanged);
             _watcher.Created += new FileSystemEventHandler(OnChanged);

@@ -134,11 +134,11 @@ namespace Ralvirix.Telnezo.Common.DLNA.Context
 				osName, 
 				osProperties.Version.Major,
 				osProperties.Version.Minor,
-				"RALVIRIX-TELNEZO-UPnP/1.0"
+				Constants.PRODUCT_NAME
 			);
 			this.ServerName = osName;
 
-			this.FriendlyName = string.Format("TELNEZO Handouts ({0})", this.MachineName);
+			this.FriendlyName = string.Format(Constants.FRIENDLY_NAME, this.MachineName);
 
 			//ステートのリセット
 			this.RefreshUpdateId();

@@ -27,8 +27,8 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
         public LogManager()
         {
             string appDataFoler = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            appDataFoler = Path.Combine(appDataFoler, "Ralvirix", "TELNEZO Handouts", "Settings");
-            appDataFoler = Path.Combine(appDataFoler, "HandoutsContent.sdf");
+            appDataFoler = Path.Combine(appDataFoler, Constants.PATH_VENDOR_NAME, Constants.PATH_PRODUCT_NAME, Constants.PATH_SETTINGS_NAME);
+            appDataFoler = Path.Combine(appDataFoler, Constants.PATH_DATABASE_NAME);
             string connectionString = string.Format("Data Source={0};", appDataFoler);
             this.ConnectionString = connectionString;
         }

@@ -227,7 +227,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                                         true);
                 this._discoverySocket = discoverySocket;
 
-                string msg = string.Format(M_SEARCH_MESSAGE, "urn:telnezo-ralvirix-co-jp:device:Handouts:1");
+                string msg = string.Format(M_SEARCH_MESSAGE, Constants.URN_DEVICE_RALVIRIX_TELNEZO_HANDOUTS);
                 byte[] msgByteArray = Encoding.UTF8.GetBytes(msg);
                 byte[] recvByteArray = new byte[65536];
                 int byteRead = 0;
@@ -253,7 +253,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                                 string servertType = info == null ? string.Empty : info["ST"];
                                 if (info != null
                                     && !string.IsNullOrWhiteSpace(uniqueServerName)
-                                    && "urn:telnezo-ralvirix-co-jp:device:Handouts:1".Equals(servertType))
+                                    && Constants.URN_DEVICE_RALVIRIX_TELNEZO_HANDOUTS.Equals(servertType))
                                 {
                                     uniqueServerName = uniqueServerName.Substring(uniqueServerName.IndexOf(":") + 1);
                                     int index = uniqueServerName.IndexOf("::");
@@ -295,7 +295,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                 return false;
             }
 
-            var deviceService = device.DeviceInfo.ServiceList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.DeviceDescription.Service d) { return "urn:schemas-upnp-org:service:ContentDirectory:1".Equals(d.ServiceType); });
+            var deviceService = device.DeviceInfo.ServiceList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
 
             string location = ssdpInfo["LOCATION"];
             string urlSchemaSuffix = location.Substring(0, location.IndexOf("/", 7));
@@ -391,13 +391,13 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                 return false;
             }
 
-            if (!string.Equals(device.DeviceInfo.DeviceType, "urn:schemas-upnp-org:device:MediaServer:1"))
+            if (!string.Equals(device.DeviceInfo.DeviceType, Constants.UPNP_DEVICE_TYPE_MEDIA_SERVER))
             {
-                Console.WriteLine("invalid DeviceType: {0}", device.DeviceInfo.DeviceType, "urn:schemas-upnp-org:device:MediaServer:1");
+                Console.WriteLine("invalid DeviceType: {0}", device.DeviceInfo.DeviceType, Constants.UPNP_DEVICE_TYPE_MEDIA_SERVER);
                 return false;
             }
 
-            var service = device.DeviceInfo.ServiceList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.DeviceDescription.Service d) { return "urn:schemas-upnp-org:service:ContentDirectory:1".Equals(d.ServiceType); });
+            var service = device.DeviceInfo.ServiceList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
             if (service == null)
             {
                 return false;
@@ -418,7 +418,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                 return false;
             }
 
-            var action = service.ActionList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.ServiceDescription.Action a) { return "CreateObject".Equals(a.ActionName); });
+            var action = service.ActionList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.ServiceDescription.Action a) { return Constants.UPNP_ACTION_CONTENT_IMPORT_RESOURCE.Equals(a.ActionName); });
             if (action == null)
             {
                 return false;
@@ -442,7 +442,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                 return false;
             }
 
-            var deviceService = device.DeviceInfo.ServiceList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.DeviceDescription.Service d) { return "urn:schemas-upnp-org:service:ContentDirectory:1".Equals(d.ServiceType); });
+            var deviceService = device.DeviceInfo.ServiceList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
 
             string location = ssdpInfo["LOCATION"];
             string urlSchemaSuffix = location.Substring(0, location.IndexOf("/", 7));
@@ -489,7 +489,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
 
             // setup message header
             WebRequest request = WebRequest.Create(serviceUrl);
-            request.Method = "POST";
+            request.Method = Constants.HTTP_METHOD_POST;
             request.ContentType = "text/xml";
             request.ContentLength = Encoding.UTF8.GetByteCount(httpMsg);
             request.Headers.Add("SOAPACTION", "urn:schemas-upnp-org:service:ContentDirectory:1#CreateObject");

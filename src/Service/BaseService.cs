@@ -58,7 +58,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
                 {
                     var request = WebRequest.Create(url);
 
-                    request.Method = "POST";
+                    request.Method = Constants.HTTP_METHOD_POST;
                     request.Timeout = SERVICE_TIMEOUT;
                     request.ContentType = "application/x-www-form-urlencoded";
 

@@ -202,30 +202,30 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
             // 3階層まで見る. (+ "/")
             switch (parts[1])
             {
-                case @"Description":
+                case Constants.REQUEST_PATH_DESCRIPTION:
                     DescriptionPathHandler(e, parts);
                     break;
 
-                case @"Content":
+                case Constants.REQUEST_PATH_CONTENT_DIRECTORY:
                     DirectoryPathHandler(e, parts);
                     break;
 
-                case @"Connection":
+                case Constants.REQUEST_PATH_CONNECTION_MANAGER:
                     ConnectionPathHandler(e, parts);
                     break;
 
-                case @"Image":
+                case Constants.REQUEST_PATH_IMAGE:
                     ImagePathHandler(e, parts);
                     break;
 
                 // Both prefixes share one handler, which checks parts[1] again to choose the file
                 // type.
-                case @"Thumbnail":
-                case @"Document":
+                case Constants.REQUEST_PATH_THUMBNAIL:
+                case Constants.REQUEST_PATH_DOC:
                     FileContentPathHandler(e, parts);
                     break;
 
-                case @"UtilizeReport":
+                case Constants.REQUEST_PATH_UTILIZE_REPORT:
                     UtilizeReportPathHandler(e, parts);
                     break;
             }
@@ -246,13 +246,13 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
 
             switch (parts[2])
             {
-                case @"Device":                 // デバイス説明
+                case Constants.REQUEST_PATH_DESC_DEVICE:             // デバイス説明
                     DescriptionDevice(e);
                     break;
-                case @"ConnectionManager":      // ConnectionManagerサービス説明
+                case Constants.REQUEST_PATH_DESC_CONNECTION_MANAGER: // ConnectionManagerサービス説明
                     DescriptionConnection(e);
                     break;
-                case @"ContentDirectory":       // ContentDirectoryサービス説明
+                case Constants.REQUEST_PATH_DESC_CONTENT_DIRECTORY:  // ContentDirectoryサービス説明
                     DescriptionDirectory(e);
                     break;
             }
@@ -314,7 +314,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
             switch (parts[2])
             {
                 // icon
-                case @"Handouts-Icon.png":
+                case Constants.REQUEST_PATH_IMAGE_DEVICE_ICON:
                     ImageDeviceIcon(e);
                     break;
                 default:
@@ -353,8 +353,8 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
             {
                 // Both control and event URLs go to the same SOAP executor; subscription requests
                 // are not told apart from actions here.
-                case @"Control":
-                case @"Event":
+                case Constants.REQUEST_PATH_DIRECTORY_CONTROL:
+                case Constants.REQUEST_PATH_DIRECTORY_EVENT:
                     UPnPControlSoapHandler(e);
                     break;
                 default:
@@ -405,8 +405,8 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
 
             switch (parts[2])
             {
-                case @"Control":
-                case @"Event":
+                case Constants.REQUEST_PATH_CONNECTION_CONTROL:
+                case Constants.REQUEST_PATH_CONNECTION_EVENT:
                     UPnPControlSoapHandler(e);
                     break;
                 default:
@@ -431,10 +431,10 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                     // catch leaves the request to HttpServer's 404.
                     var FileFullPath = string.Empty;
                     string ContentsType = null;
-                    if(string.Equals(@"Thumbnail", parts[1])){
+                    if(string.Equals(Constants.REQUEST_PATH_THUMBNAIL, parts[1])){
                         FileFullPath = manager.GetThumbnailFilePath(parts[2], parts[3]);
                         ContentsType = "image/jpeg";
-                    }else if(string.Equals(@"Document", parts[1])){
+                    }else if(string.Equals(Constants.REQUEST_PATH_DOC, parts[1])){
                         FileFullPath = manager.GetDocumentFilePath(parts[2]);
                         ContentsType = "application/pdf";
                     }
@@ -457,7 +457,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
             switch (parts[2])
             {
                 // 利用分析サマリー
-                case @"Summary":
+                case Constants.REQUEST_PATH_UTILIZE_SUMMARY:
 
                     // This local shadows the logger field; it refers only to the LogManager used
                     // to read analysis data.

@@ -142,7 +142,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                 throw new Exceptions.HandoutsException(Constants.ERROR_CODE_SSDP_SOCKET_OPEN, "SSDP Receiver Start", e);
             }
 
-            SendSSDPAlive(@"urn:schemas-upnp-org:device:MediaServer:1");
+            SendSSDPAlive(Constants.UPNP_DEVICE_TYPE_MEDIA_SERVER);
 
             logger.Write(LogLevel.Trace,LogCategory, "Start End");
         }
@@ -160,7 +160,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
 
             // The byebye is sent before the socket is shut down, for the device type that Start
             // announced.
-            SendSSDPByeBye(@"urn:schemas-upnp-org:device:MediaServer:1");
+            SendSSDPByeBye(Constants.UPNP_DEVICE_TYPE_MEDIA_SERVER);
 
             try
             {
@@ -458,10 +458,10 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
             var target = ssdpHeaders["ST"];
             switch (target)
             {
-                case @"ssdp:all":
-                case @"upnp:rootdevice":
-                case @"urn:schemas-upnp-org:device:MediaServer:1":
-                case @"urn:schemas-upnp-org:service:ContentDirectory:1":
+                case Constants.SSDP_SEARCH_TYPE_ALL:
+                case Constants.SSDP_SEARCH_TYPE_ROOT_DEVICE:
+                case Constants.UPNP_DEVICE_TYPE_MEDIA_SERVER:
+                case Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1:
 
                     // DMS情報
                     var context = RDLNAContext.CurrentContext;
