@@ -41,7 +41,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Configuration
         /// <summary>
         /// True only when the dialog was closed with the OK button.
         /// </summary>
-        public bool IsConfiremed { get; private set; }
+        public bool IsConfirmed { get; private set; }
 
         /// <summary>
         /// New sign-in details from the fields; IsStored is carried over from the details given
@@ -69,14 +69,14 @@ namespace Ralvirix.Telnezo.Common.DLNA.Configuration
 
         private void OkButton_Click(object sender, EventArgs e)
         {
-            IsConfiremed = true;
+            IsConfirmed = true;
             DialogResult = DialogResult.OK;
             Close();
         }
 
         private void CancelButton_Click(object sender, EventArgs e)
         {
-            IsConfiremed = false;
+            IsConfirmed = false;
             DialogResult = DialogResult.Cancel;
             Close();
         }

@@ -26,10 +26,10 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
         /// </summary>
         public LogManager()
         {
-            string appDataFoler = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            appDataFoler = Path.Combine(appDataFoler, Constants.PATH_VENDOR_NAME, Constants.PATH_PRODUCT_NAME, Constants.PATH_SETTINGS_NAME);
-            appDataFoler = Path.Combine(appDataFoler, Constants.PATH_DATABASE_NAME);
-            string connectionString = string.Format("Data Source={0};", appDataFoler);
+            string appDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            appDataFolder = Path.Combine(appDataFolder, Constants.PATH_VENDOR_NAME, Constants.PATH_PRODUCT_NAME, Constants.PATH_SETTINGS_NAME);
+            appDataFolder = Path.Combine(appDataFolder, Constants.PATH_DATABASE_NAME);
+            string connectionString = string.Format("Data Source={0};", appDataFolder);
             this.ConnectionString = connectionString;
         }
 

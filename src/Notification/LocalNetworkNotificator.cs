@@ -247,13 +247,13 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                             byteRead = discoverySocket.ReceiveFrom(recvByteArray, SocketFlags.None, ref remoteEP);
                             if (byteRead > 0)
                             {
-                                string replayMsg = Encoding.UTF8.GetString(recvByteArray, 0, byteRead);
-                                Dictionary<string, string> info = SSDPHelper.ParseSSDPMessage(replayMsg);
+                                string replyMsg = Encoding.UTF8.GetString(recvByteArray, 0, byteRead);
+                                Dictionary<string, string> info = SSDPHelper.ParseSSDPMessage(replyMsg);
                                 string uniqueServerName = info == null ? string.Empty : info["USN"];
-                                string servertType = info == null ? string.Empty : info["ST"];
+                                string serverType = info == null ? string.Empty : info["ST"];
                                 if (info != null
                                     && !string.IsNullOrWhiteSpace(uniqueServerName)
-                                    && Constants.URN_DEVICE_RALVIRIX_TELNEZO_HANDOUTS.Equals(servertType))
+                                    && Constants.URN_DEVICE_RALVIRIX_TELNEZO_HANDOUTS.Equals(serverType))
                                 {
                                     uniqueServerName = uniqueServerName.Substring(uniqueServerName.IndexOf(":") + 1);
                                     int index = uniqueServerName.IndexOf("::");

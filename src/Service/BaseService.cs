@@ -95,9 +95,9 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
 
                     string responseString = null;
 
-                    using (var resposeStream = response.GetResponseStream())
+                    using (var responseStream = response.GetResponseStream())
                     {
-                        using (var sr = new StreamReader(resposeStream, Encoding.UTF8))
+                        using (var sr = new StreamReader(responseStream, Encoding.UTF8))
                         {
                             responseString = sr.ReadToEnd();
                         }
@@ -192,7 +192,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
                             window.Realm = realm;
                             window.ShowDialog();
 
-                            if (!window.IsConfiremed)
+                            if (!window.IsConfirmed)
                             {
                                 throw new WebAPIException(url, HttpStatusCode.ProxyAuthenticationRequired);
                             }

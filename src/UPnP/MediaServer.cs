@@ -36,8 +36,8 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
         /// Last addresses seen by the address-change handler; both start null, so the first change
         /// event always counts as a change and triggers a publisher update.
         /// </summary>
-        volatile private string PreviouseIPv4Address;
-        volatile private string PreviouseIPv6Address;
+        volatile private string PreviousIPv4Address;
+        volatile private string PreviousIPv6Address;
 
         public MediaServer()
         {
@@ -509,7 +509,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                 var addressIPv4 = context.HostIPAddress;
                 var addressIPv6 = context.HostIPAddressV6;
 
-                if (string.Equals(PreviouseIPv4Address, addressIPv4) && string.Equals(PreviouseIPv6Address, addressIPv6))
+                if (string.Equals(PreviousIPv4Address, addressIPv4) && string.Equals(PreviousIPv6Address, addressIPv6))
                 {
                 }
                 else 
@@ -520,8 +520,8 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                         );
                     // The stored addresses are updated before the publisher check, so a change
                     // seen while no publisher is configured is not reported again later.
-                    PreviouseIPv4Address = addressIPv4;
-                    PreviouseIPv6Address = addressIPv6;
+                    PreviousIPv4Address = addressIPv4;
+                    PreviousIPv6Address = addressIPv6;
 
                     string publisherId = null;
                     using (var config = new HandoutsConfig())

@@ -480,7 +480,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                     headers.Add(@"ST", target);
                     headers.Add(@"USN", string.Format("uuid:{0}::{1}", context.UniqueServerName, target));
                     
-                    return SSDPHelper.CreeateSSDPMessage(
+                    return SSDPHelper.CreateSSDPMessage(
                         HTTP_OK,
                         headers);
 

@@ -58,7 +58,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
         /// <param name="startLine">開始行</param>
         /// <param name="headers">ヘッダ情報</param>
         /// <returns>SSDPメッセージ</returns>
-        public static string CreeateSSDPMessage(string startLine, Dictionary<string, string> headers)
+        public static string CreateSSDPMessage(string startLine, Dictionary<string, string> headers)
         {
             var builder = new StringBuilder();
             builder.Append(startLine).Append("\r\n");
