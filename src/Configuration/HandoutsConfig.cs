@@ -18,8 +18,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Configuration {
 			dbpath = Path.Combine(dbpath, Constants.PATH_VENDOR_NAME, Constants.PATH_PRODUCT_NAME, Constants.PATH_SETTINGS_NAME);
 			dbpath = Path.Combine(dbpath, Constants.PATH_DATABASE_NAME);
 
-			var connectionString = string.Format("Data Source={0};", dbpath);
-			this.ConnectionString = connectionString;
+			this.ConnectionString = string.Format("Data Source={0};", dbpath);
 		}
 		#endregion
 

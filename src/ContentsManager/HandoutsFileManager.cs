@@ -58,8 +58,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
 			int width = this.GetWidth(numberOfPages);
 			// Pads to the digit count of the page total so names sort in page order, e.g. page "7"
 			// of 120 pages gives "007.jpg".
-			string filename = workBuilder.ToString().PadLeft(width, '0') + ".jpg";
-			return filename;
+			return workBuilder.ToString().PadLeft(width, '0') + ".jpg";
 		}
 
 		/// <summary>
@@ -225,8 +224,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
 			// Documents are stored under the user's Documents folder, which the PDF search walks
 			// recursively.
 			string workPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-			string workFolderPath = Path.Combine(workPath, Constants.PATH_DOCUMENT_FOLDER_NAME);
-			return workFolderPath;
+			return Path.Combine(workPath, Constants.PATH_DOCUMENT_FOLDER_NAME);
 		}
 
 		/// <summary>ドキュメントIdと一致するドキュメントを検索して、そのファイルへのパスを取得します。</summary>
@@ -283,8 +281,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
 							continue;
 						}
 						string workDocumentId = null;
-						StreamReader workReader = new StreamReader(new FileStream(workHandle, FileAccess.Read));
-						try
+						using (StreamReader workReader = new StreamReader(new FileStream(workHandle, FileAccess.Read)))
 						{
 							string infoString = workReader.ReadLine();
 							while (infoString != null)
@@ -305,13 +302,6 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
 									}
 								}
 								infoString = workReader.ReadLine();
-							}
-						}
-						finally
-						{
-							if (workReader != null) 
-							{
-								((IDisposable)workReader).Dispose();
 							}
 						}
 					}

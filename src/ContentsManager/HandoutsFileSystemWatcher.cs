@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Transactions;
 using Ralvirix.Telnezo.Common.DLNA.Context;
@@ -243,7 +242,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
             while (true)
             {
                 // The short sleep lets a burst of events pile up so one merge covers them all.
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
 
                 lock (_syncQueue)
                 {
@@ -258,7 +257,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
                         break;
                     }
 
-                    logger.Write(LogLevel.Trace, LogCategory, "Queue: {0} evnets.", _queue.Count());
+                    logger.Write(LogLevel.Trace, LogCategory, "Queue: {0} evnets.", _queue.Count);
                     // All pending events are dropped at once, because each merge rescans every
                     // document regardless of which file changed.
                     _queue.Clear();

@@ -90,9 +90,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Context
 		
 		private IPAddress[] GetHostIPAddressList()
 		{
-			string hostName = Dns.GetHostName();
-			IPAddress[] addresses = Dns.GetHostAddresses(hostName);
-			return addresses;
+			return Dns.GetHostAddresses(Dns.GetHostName());
 		}
 
 		/// <summary>バックログに変更が生じたときに更新する必要のある数値をコントロールします。</summary>
@@ -130,13 +128,12 @@ namespace Ralvirix.Telnezo.Common.DLNA.Context
 			}
 			// Produces a value such as "Windows/6.1 UPnP/1.0 RALVIRIX-TELNEZO-UPnP/1.0", which is
 			// sent in the Server header.
-			osName = string.Format("{0}/{1}.{2} UPnP/1.0 {3}",
+			this.ServerName = string.Format("{0}/{1}.{2} UPnP/1.0 {3}",
 				osName, 
 				osProperties.Version.Major,
 				osProperties.Version.Minor,
 				Constants.PRODUCT_NAME
 			);
-			this.ServerName = osName;
 
 			this.FriendlyName = string.Format(Constants.FRIENDLY_NAME, this.MachineName);
 

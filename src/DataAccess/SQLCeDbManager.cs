@@ -32,8 +32,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.DataAccess {
 		#region private methods
 		protected override IDbConnection CreateConnection() {
 
-			var conn = new SqlCeConnection(this.ConnectionString);
-			return conn;
+			return new SqlCeConnection(this.ConnectionString);
 		}
 		#endregion
 	}

@@ -80,8 +80,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Http
 			RDLNAContext ctx = RDLNAContext.CurrentContext;
 			// Listens on every local address at the context port, so PublishedPort must be set
 			// before Start.
-			TelnezoHttpListener wslistener = new TelnezoHttpListener(new IPEndPoint(IPAddress.Any, ctx.PublishedPort));
-			return wslistener;
+			return new TelnezoHttpListener(new IPEndPoint(IPAddress.Any, ctx.PublishedPort));
 		}
 
 		/// <summary>http受信の待受スレッドのコールバックメソッドです。</summary>

@@ -29,8 +29,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
             string appDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             appDataFolder = Path.Combine(appDataFolder, Constants.PATH_VENDOR_NAME, Constants.PATH_PRODUCT_NAME, Constants.PATH_SETTINGS_NAME);
             appDataFolder = Path.Combine(appDataFolder, Constants.PATH_DATABASE_NAME);
-            string connectionString = string.Format("Data Source={0};", appDataFolder);
-            this.ConnectionString = connectionString;
+            this.ConnectionString = string.Format("Data Source={0};", appDataFolder);
         }
 
         /// <summary>
@@ -176,9 +175,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
                 en.Optimist = r.GetInt32(r.GetOrdinal("Optimist"));
             };
 
-            List<LogUtilizeAnalisysPrinted> resultList = base.SelectEntityList<LogUtilizeAnalisysPrinted>(query, null, prm);
-
-            return resultList;
+            return base.SelectEntityList<LogUtilizeAnalisysPrinted>(query, null, prm);
         }
 
         /// <summary>
@@ -198,9 +195,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
                 en.Optimist = r.GetInt32(r.GetOrdinal("Optimist"));
             };
 
-            List<LogUtilizeAnalisysDelivered> resultList = base.SelectEntityList<LogUtilizeAnalisysDelivered>(query, null, prm);
-
-            return resultList;
+            return base.SelectEntityList<LogUtilizeAnalisysDelivered>(query, null, prm);
         }
     }
 }

@@ -67,8 +67,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
             }
 
             // notify for publisher ID
-            List<string> notifiedIds = notifyService.NotifyAllDevice(publisherId, documentId, container.ContainerName, container.ChildCount, documentInfoContent, destinationList);
-            return notifiedIds;
+            return notifyService.NotifyAllDevice(publisherId, documentId, container.ContainerName, container.ChildCount, documentInfoContent, destinationList);
         }
     }
 }

@@ -193,7 +193,6 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                                 SocketOptionName.DropMembership,
                                 new MulticastOption(IPAddress.Parse("239.255.255.250"), IPAddress.Any));
             tmpSocket.Close();
-            tmpSocket = null;
         }
 
         /// <summary>
@@ -295,7 +294,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                 return false;
             }
 
-            var deviceService = device.DeviceInfo.ServiceList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
+            var deviceService = device.DeviceInfo.ServiceList.Find(delegate(DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
 
             string location = ssdpInfo["LOCATION"];
             string urlSchemaSuffix = location.Substring(0, location.IndexOf("/", 7));
@@ -397,7 +396,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                 return false;
             }
 
-            var service = device.DeviceInfo.ServiceList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
+            var service = device.DeviceInfo.ServiceList.Find(delegate(DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
             if (service == null)
             {
                 return false;
@@ -418,7 +417,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                 return false;
             }
 
-            var action = service.ActionList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.ServiceDescription.Action a) { return Constants.UPNP_ACTION_CONTENT_IMPORT_RESOURCE.Equals(a.ActionName); });
+            var action = service.ActionList.Find(delegate(ServiceDescription.Action a) { return Constants.UPNP_ACTION_CONTENT_IMPORT_RESOURCE.Equals(a.ActionName); });
             if (action == null)
             {
                 return false;
@@ -442,7 +441,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
                 return false;
             }
 
-            var deviceService = device.DeviceInfo.ServiceList.Find(delegate(Ralvirix.Telnezo.Common.DLNA.UPnP.Xml.DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
+            var deviceService = device.DeviceInfo.ServiceList.Find(delegate(DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
 
             string location = ssdpInfo["LOCATION"];
             string urlSchemaSuffix = location.Substring(0, location.IndexOf("/", 7));

@@ -8,7 +8,6 @@ using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using Ralvirix.Telnezo.Common.DLNA.Exceptions;
-using Ralvirix.Telnezo.Common.DLNA.Context;
 using Ralvirix.Telnezo.Common.DLNA.Platform;
 using Ralvirix.Telnezo.Common.DLNA.Configuration;
 using System.Text.RegularExpressions;
@@ -33,9 +32,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
         {
             // The host's appSettings may point the service at another base URL.
             var baseUrl = ConfigurationManager.AppSettings["Handouts.ServiceBaseUrl"] ?? BASE_URL;
-            var serviceUrl = string.Format("{0}/{1}/{2}/{3}", baseUrl, version, subsystem, apiName);
-
-            return serviceUrl;
+            return string.Format("{0}/{1}/{2}/{3}", baseUrl, version, subsystem, apiName);
         }
         /// <summary>
         /// Makes at most five attempts. On a 407 the first retry uses the credential stored under
@@ -48,7 +45,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Service
             AuthInfo authInfo = null;
             // isStoredAuthInfo records that the credentials in use came from the store, so a user
             // who unticks saving in the dialog has the stored entry deleted.
-            var context = RDLNAContext.CurrentContext; var isStoredAuthInfo = false;
+            var isStoredAuthInfo = false;
 
             while (count < 5)
             {

@@ -439,7 +439,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                         ContentsType = "application/pdf";
                     }
 
-                    var content = System.IO.File.ReadAllBytes(FileFullPath);
+                    var content = File.ReadAllBytes(FileFullPath);
                     WriteResponse(e, ContentsType, content);
                 }
                 catch { 

@@ -124,7 +124,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                 _delaySendMessageList = new List<DelaySendMessage>();
 
                 _isAlive = true;
-                _serverThread = new System.Threading.Thread(RunReceiver);
+                _serverThread = new Thread(RunReceiver);
                 _serverThread.Start();
 
                 //メッセージ送信スレッドを追加するならここ
@@ -332,7 +332,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                 // The list is cleared even after an exception, so a failed batch is dropped rather
                 // than resent every 10 ms.
                 goneMessages.Clear();
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
 
             logger.Write(LogLevel.Trace, LogCategory, "Message Thread End");
@@ -387,7 +387,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                             }
                         }
                     }
-                    System.Threading.Thread.Sleep(10);
+                    Thread.Sleep(10);
                 }
                 catch (ThreadAbortException)
                 {
@@ -465,12 +465,11 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
 
                     // DMS情報
                     var context = RDLNAContext.CurrentContext;
-                    var maxage = MAX_AGE;   // DLNAで必須
                     var date = DLNAUtility.CurrentUTCString();
                     var location = string.Format(@"http://{0}:{1}/Description/Device", context.HostIPAddress, context.PublishedPort);
 
                     var headers = new Dictionary<string, string>();
-                    headers.Add(@"CACHE-CONTROL", string.Format("max-age={0}", maxage));
+                    headers.Add(@"CACHE-CONTROL", string.Format("max-age={0}", MAX_AGE));   // DLNAで必須
                     headers.Add(@"DATE", date);
                     headers.Add(@"EXT", string.Empty);
                     headers.Add(@"LOCATION", location);
