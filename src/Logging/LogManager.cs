@@ -166,7 +166,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
         public List<LogUtilizeAnalisysPrinted> GetAnalysisDataPrinted()
         {
             string query = "select PrintedYear, PrintedMonth, NumberOfJobs, NumberOfPages, Optimist from UtilizeAnalisysPrinted order by PrintedYear, PrintedMonth";
-            Action<IDataReader, LogUtilizeAnalisysPrinted> prm = delegate(IDataReader r, LogUtilizeAnalisysPrinted en)
+            Action<IDataReader, LogUtilizeAnalisysPrinted> mapper = delegate(IDataReader r, LogUtilizeAnalisysPrinted en)
             {
                 en.PrintedYear = r.GetInt32(r.GetOrdinal("PrintedYear"));
                 en.PrintedMonth = r.GetInt32(r.GetOrdinal("PrintedMonth"));
@@ -175,7 +175,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
                 en.Optimist = r.GetInt32(r.GetOrdinal("Optimist"));
             };
 
-            return base.SelectEntityList<LogUtilizeAnalisysPrinted>(query, null, prm);
+            return base.SelectEntityList<LogUtilizeAnalisysPrinted>(query, null, mapper);
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
         public List<LogUtilizeAnalisysDelivered> GetAnalysisDataDelivered()
         {
             string query = "select DeliveredYear, DeliveredMonth, DeliveredDeviceId, NumberOfJobs, NumberOfPages, Optimist from UtilizeAnalisysDelivered order by DeliveredYear, DeliveredMonth, DeliveredDeviceId";
-            Action<IDataReader, LogUtilizeAnalisysDelivered> prm = delegate(IDataReader r, LogUtilizeAnalisysDelivered en)
+            Action<IDataReader, LogUtilizeAnalisysDelivered> mapper = delegate(IDataReader r, LogUtilizeAnalisysDelivered en)
             {
                 en.DeliveredYear = r.GetInt32(r.GetOrdinal("DeliveredYear"));
                 en.DeliveredMonth = r.GetInt32(r.GetOrdinal("DeliveredMonth"));
@@ -195,7 +195,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
                 en.Optimist = r.GetInt32(r.GetOrdinal("Optimist"));
             };
 
-            return base.SelectEntityList<LogUtilizeAnalisysDelivered>(query, null, prm);
+            return base.SelectEntityList<LogUtilizeAnalisysDelivered>(query, null, mapper);
         }
     }
 }

@@ -297,9 +297,9 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
             var deviceService = device.DeviceInfo.ServiceList.Find(delegate(DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
 
             string location = ssdpInfo["LOCATION"];
-            string urlSchemaSuffix = location.Substring(0, location.IndexOf("/", 7));
+            string urlSchemeAndHost = location.Substring(0, location.IndexOf("/", 7));
 
-            string serviceUrl = this.CombineUrl(urlSchemaSuffix, this.CombineUrl(device.URLBase, deviceService.SCPDURL));
+            string serviceUrl = this.CombineUrl(urlSchemeAndHost, this.CombineUrl(device.URLBase, deviceService.SCPDURL));
 
             var service = this.GetDescription<ServiceDescription>(serviceUrl);
             if (!this.IsServiceDescriptionValid(service))
@@ -444,8 +444,8 @@ namespace Ralvirix.Telnezo.Common.DLNA.Notification
             var deviceService = device.DeviceInfo.ServiceList.Find(delegate(DeviceDescription.Service d) { return Constants.UPNP_SERVICE_TYPE_CONTENT_DIRECTORY_VER1.Equals(d.ServiceType); });
 
             string location = ssdpInfo["LOCATION"];
-            string urlSchemaSuffix = location.Substring(0, location.IndexOf("/", 7));
-            string serviceUrl = this.CombineUrl(urlSchemaSuffix, this.CombineUrl(device.URLBase, deviceService.ControlURL));
+            string urlSchemeAndHost = location.Substring(0, location.IndexOf("/", 7));
+            string serviceUrl = this.CombineUrl(urlSchemeAndHost, this.CombineUrl(device.URLBase, deviceService.ControlURL));
 
             // get document information
             UPnPContainer container = null;

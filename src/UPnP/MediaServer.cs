@@ -459,12 +459,10 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
                 // 利用分析サマリー
                 case Constants.REQUEST_PATH_UTILIZE_SUMMARY:
 
-                    // This local shadows the logger field; it refers only to the LogManager used
-                    // to read analysis data.
-                    var logger = new LogManager();
+                    var logManager = new LogManager();
 
-                    var printedAnalisys = logger.GetAnalysisDataPrinted();
-                    var deliveredAnalisys = logger.GetAnalysisDataDelivered();
+                    var printedAnalisys = logManager.GetAnalysisDataPrinted();
+                    var deliveredAnalisys = logManager.GetAnalysisDataDelivered();
 
                     //共有サーバと同様の形式にする
                     var reportSummary = new ResUtilizeReportSummary();

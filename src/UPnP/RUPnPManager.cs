@@ -206,9 +206,9 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
 				
 				// Each announcement uses a short-lived socket, not the bound listener, so its
 				// source port is ephemeral.
-				using (var socketListener = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+				using (var sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
 				{
-					socketListener.SendTo(Encoding.UTF8.GetBytes(message), SocketFlags.None,
+					sender.SendTo(Encoding.UTF8.GetBytes(message), SocketFlags.None,
 					                      new IPEndPoint(new IPAddress(DISCOVERY_IP), LISTEN_PORT));
 				}
 			}
@@ -229,9 +229,9 @@ namespace Ralvirix.Telnezo.Common.DLNA.UPnP
 				var context = RDLNAContext.CurrentContext;
 				var message = string.Format(NOTIFY_BYEBYE, context.UniqueServerName, target);
 				
-				using (var socketListener = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+				using (var sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
 				{
-					socketListener.SendTo(Encoding.UTF8.GetBytes(message), SocketFlags.None,
+					sender.SendTo(Encoding.UTF8.GetBytes(message), SocketFlags.None,
 					                      new IPEndPoint(new IPAddress(DISCOVERY_IP), LISTEN_PORT));
 				}
 			}
