@@ -13,9 +13,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
 		public int NumberOfJobs { get; set; }
 		/// <summary>総配信ページ数</summary>
 		public int NumberOfPages { get; set; }
-		/// <summary>
-		/// Month totals of delivery per destination device.
-		/// </summary>
+		/// <summary>楽観的排他制御のための更新回数</summary>
 		public int Optimist { get; set; }
 	}
 }

@@ -11,9 +11,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Logging
 		public int NumberOfJobs { get; set; }
 		/// <summary>総印刷ページ数</summary>
 		public int NumberOfPages { get; set; }
-		/// <summary>
-		/// Month totals of printing, counted per job and per page.
-		/// </summary>
+		/// <summary>楽観的排他制御のための更新回数</summary>
 		public int Optimist { get; set; }
 	}
 }
