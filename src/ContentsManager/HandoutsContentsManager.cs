@@ -48,7 +48,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.ContentsManager
 		public HandoutsContentsManager()
 		{
 			var dbpath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-			dbpath = Path.Combine(dbpath, "Ralvirix", "TELNEZO Handouts", "Settings", "HandoutsContent.sdf");
+			dbpath = Path.Combine(dbpath, Constants.PATH_VENDOR_NAME, Constants.PATH_PRODUCT_NAME, Constants.PATH_SETTINGS_NAME, Constants.PATH_DATABASE_NAME);
 			this.ConnectionString = string.Format("Data Source={0};", dbpath);
 
 			// 設定、利用分析、ドキュメントの各テーブル（insert の列順はこの定義に従う）

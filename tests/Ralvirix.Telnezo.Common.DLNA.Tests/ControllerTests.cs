@@ -205,7 +205,7 @@ namespace Ralvirix.Telnezo.Common.DLNA.Tests
             get
             {
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "Ralvirix", "TELNEZO Handouts", "Settings", "HandoutsContent.sdf");
+                    Constants.PATH_VENDOR_NAME, Constants.PATH_PRODUCT_NAME, Constants.PATH_SETTINGS_NAME, Constants.PATH_DATABASE_NAME);
             }
         }
 
